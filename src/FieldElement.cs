@@ -480,7 +480,7 @@ namespace raksha
                     varType = "Ref<" + this.table + ">";
                     break;
                 case FieldType.Embedded:
-                case FieldType.Extension:
+                case FieldType.ExtensionDictionary:
                     varType = this.table;
                     break;
                 default:

@@ -5,10 +5,10 @@ namespace raksha
 {
 	public static class Utils
 	{
-		public static string LowerInitial(string name) {
+		public static string LowerInitial(this string name) {
 			return char.ToLowerInvariant(name[0]) + name.Substring(1);
 		}
-		public static string UpperInitial(string name) {
+		public static string UpperInitial(this string name) {
 			return char.ToUpperInvariant(name[0]) + name.Substring(1);
 		}
 
@@ -20,7 +20,7 @@ namespace raksha
 			else return name + "s";
 		}
 
-		public static string ToSingular(string name) {
+		public static string ToSingular(this string name) {
 			if (name.EndsWith("ies")) return name.Substring(0, name.Length-3) + "y";
 			else if (name.EndsWith("s")) return name.Substring(0, name.Length-1);
 			else return name;
