@@ -415,7 +415,7 @@ namespace raksha
                 if(returnType.GetGenericTypeDefinition() == typeof(Nullable<>))
                  returnType = Nullable.GetUnderlyingType(returnType);
                 else{
-                    returnType = returnType.GetElementType();//list
+                    returnType = returnType.GetGenericArguments()[0];//list
                 }
                         
             }

@@ -55,7 +55,7 @@ namespace raksha
             HyperSchema metaSchema = new HyperSchema( name );
             metaSchema.CacheDir = cacheDir;
             // A full reload is forced when any schema folder's cache is missing or older than its
-            // newest .json file; the flag then also causes the caches to be rewritten after
+            // newest .json or .proto file; the flag then also causes the caches to be rewritten after
             // linking.
             metaSchema.ForceFullLoad = forceFullLoad || metaSchema.ShouldFullReload( schemaPaths );
 
@@ -99,7 +99,7 @@ namespace raksha
 		/// <summary>
 		/// Only directory paths are checked; single .proto or .json file paths never trigger a full
 		/// reload. The newest timestamps run across all folders, so a folder is stale when any
-		/// earlier-checked folder has a .json newer than this folder's cache.
+		/// earlier-checked folder has a .json or .proto file newer than this folder's cache.
 		/// </summary>
 		bool ShouldFullReload(System.Collections.Generic.IEnumerable<string> schemaPaths)
 		{
@@ -109,10 +109,10 @@ namespace raksha
             {
                 if(Directory.Exists(path))
                 {
-                    string[] files = Directory.GetFiles(path, "*.json");
+                    string[] files = Directory.GetFiles(path, "*.json").Concat(Directory.GetFiles(path, "*.proto")).ToArray();
                     foreach(string file in files)
                     {
-                        // We only check latest timestamp for .json files
+                        // Both kinds of schema file are parsed into the cache
                         long fileTimestamp = new FileInfo(file).LastWriteTime.Ticks;
                         if(fileTimestamp > schemaFileLatest)
                             schemaFileLatest = fileTimestamp;
@@ -186,7 +186,7 @@ namespace raksha
 					ParseFiles(files, schemaPath);
 
 					// save a cache file that has the content already merged so we can load it next time
-					if(!schemasToCache.Contains(schemaPath))
+					if(!schemasToCache.Contains(dirName))
 						schemasToCache.Add(dirName);
 				}
 				else
@@ -405,8 +405,9 @@ namespace raksha
             List<SuperSchema> schemas = GetAllSchemas();
 
             // Every schema builds its own types before any schema links across packages, so
-            // external references find types registered by other schemas.
+            // external references and database tables find types registered by other schemas.
             schemas.ForEach((SuperSchema s) => s.BuildLocal(Problems));
+            schemas.ForEach((SuperSchema s) => s.BuildDatabases(Problems));
             schemas.ForEach((SuperSchema s) => s.BuildExternal(Problems));
 
 			// Caches are written only after a full load, because only then do all schemas hold

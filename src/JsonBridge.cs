@@ -119,16 +119,17 @@ namespace raksha
 			string Path0 = GetPathFor(tableName, id);
 		
 			//	if (root+v2) summarize to root
-			if (tableName == null && id == "root") {
+			bool isRoot = tableName == null && id == "root";
+			if (isRoot) {
 				value = GetRootValues(value);
 			}
 
 			if (value != null) {
 				if (onInfo != null) onInfo("Writing " + Path0);
 				var settings = GetJsonWriterSettings();				
-				// For non-table files the id is passed as the table name, so InlineExtensions
-				// finds no table, reports an error through onError and writes the value unchanged.
-				var newValue = InlineExtensions(tableName ?? id, value);
+				// For object files the id is passed as the table name, which is the root field's
+				// name; root.json holds only plain root fields, so it has nothing to inline.
+				var newValue = isRoot ? value : InlineExtensions(tableName ?? id, value);
 				
 				string json = RakshaJson.Serialize(newValue, settings);
 				File.WriteAllText(Path0, json);
@@ -151,6 +152,9 @@ namespace raksha
 			
 			if (dirField == null) {
 				if (onError != null) onError("Failed to find table for " + tableName);
+				return value;
+			} else if (dirField.tableMessage == null) {
+				// A repeated non-embedded root field has no row message to inline from.
 				return value;
 			} else {
 				MessageElement rowMessage = dirField.tableMessage;
@@ -344,9 +348,11 @@ namespace raksha
 						string File0 = Path.Combine(RootPath, objField.name + ".json");
 						
 						if (!File.Exists(File0)) {
-							File.WriteAllText(File0, "{}");
+							// A repeated root field is an array file, any other an object file.
+							bool isArray = fieldInfo.FieldType.IsArray;
+							File.WriteAllText(File0, isArray ? "[]" : "{}");
 							
-							object EmptyData = Activator.CreateInstance(fieldInfo.FieldType); 
+							object EmptyData = isArray ? Array.CreateInstance(fieldInfo.FieldType.GetElementType(), 0) : Activator.CreateInstance(fieldInfo.FieldType); 
 							if (onWarn != null) onWarn("No json file found for " + File0);
 							fieldInfo.SetValue(config, EmptyData);
 							
@@ -425,10 +431,10 @@ namespace raksha
 								if (id == null || "".Equals(id) || 
 								    (primaryField.isNumeric && Convert.ToInt32(id) == 0)) {
 									if (onWarn != null) onWarn("Ignoring empty ID in database table " + dirField.name + " @ " + RakshaJson.Serialize(row));
-								} else if (keyToRow.ContainsKey(id)) {
+								} else if (keyToRow.ContainsKey(id.ToString())) {
 									if (onWarn != null) onWarn("Duplicate id found: " + dirField.name + "/" + id + " ignoring second");
 								} else {
-									keyToRow.Add(id, row);
+									keyToRow.Add(id.ToString(), row);
 								}
 							}
 

@@ -287,8 +287,18 @@ namespace raksha
 			}
 		}
 
+		/// <summary>
+		/// A field typed by the name of an enum parsed from the same text is an enum field, not an
+		/// embedded message; a qualifier must then be the enum's parent message.
+		/// </summary>
 		void ResolveReferences()
 		{
+			foreach (var fe in fieldsToResolve) {
+				if (result.Exists(e => e.enumeration != null && e.enumeration.name == fe.table
+				                  && (fe.tablePackage == null || fe.tablePackage == e.enumeration.parentClassName))) {
+					fe.type = FieldType.Enumeration;
+				}
+			}
 		}
 
 		void Err(string msg) {

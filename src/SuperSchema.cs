@@ -352,7 +352,7 @@ public class SuperSchema {
     /// </summary>
     internal void BuildLocal( List<string> problems)
     {
-        //This builds types and databases
+        //This builds types
         elements.Sort( 
             delegate (TopLevelElement x, TopLevelElement y)
             {
@@ -367,13 +367,21 @@ public class SuperSchema {
 	    }
 
         BuildTypes();
+    }
+
+    /// <summary>
+    /// Must run after every schema has finished BuildLocal, because a database table may live in
+    /// another package.
+    /// </summary>
+    internal void BuildDatabases( List<string> problems)
+    {
         BuildAutoDatabases(problems);
         //Each schema needs these flags setup properly
         FixFields();
     }
 
     /// <summary>
-    /// Must run after every schema has finished BuildLocal, because it resolves types across
+    /// Must run after every schema has finished BuildDatabases, because it resolves types across
     /// schemas through the container; validation comes last so it sees the generated subtypes,
     /// oneOf fields and resolved references.
     /// </summary>
@@ -405,7 +413,9 @@ public class SuperSchema {
                     // An already resolved tableType is kept, so running this again does not look
                     // the type up a second time.
                     tfe = fe.tableType ?? GetReferringType(te.message, fe);
-                    if (fe.type == FieldType.Embedded) {
+                    // An Enumeration field (as the cache stores it) may name an enum nested in a
+                    // message, which only the search below finds.
+                    if (fe.type == FieldType.Embedded || fe.type == FieldType.Enumeration) {
 
                         if (tfe == null) {
                             // Possible that this is an enum

@@ -28,8 +28,8 @@ namespace raksha
 
 		public static string StripComments(string text)
 		{
-			// A "//" comment on the last line without a line break is not removed.
-			text = Regex.Replace(text, "//.*?(\\r|\\n)", "\n");
+			// A "//" comment runs to the line break, or to the end of the text on the last line.
+			text = Regex.Replace(text, "//.*?(\\r|\\n|$)", "\n");
 			text = Regex.Replace(text, "/\\*.*?\\*/", "", RegexOptions.Singleline);
 			return text.Trim();
 		}
