@@ -146,12 +146,15 @@ namespace JsonFx.Json
 		void WriteDictionary(Utf8JsonWriter json, IDictionary dictionary)
 		{
 			Type itemType = JsonMembers.ItemType(dictionary.GetType());
-			var keys = dictionary.Keys.Cast<object>().Select(key => Convert.ToString(key, CultureInfo.InvariantCulture));
-			if (settings.SortMembers) keys = keys.OrderBy(key => key, StringComparer.Ordinal);
+			var entries = new List<KeyValuePair<string, object>>();
+			foreach (DictionaryEntry entry in dictionary) {
+				entries.Add(new KeyValuePair<string, object>(Convert.ToString(entry.Key, CultureInfo.InvariantCulture), entry.Value));
+			}
+			if (settings.SortMembers) entries.Sort((a, b) => string.CompareOrdinal(a.Key, b.Key));
 			json.WriteStartObject();
-			foreach (var key in keys.ToList()) {
-				json.WritePropertyName(key);
-				WriteValue(json, dictionary[key], itemType);
+			foreach (var entry in entries) {
+				json.WritePropertyName(entry.Key);
+				WriteValue(json, entry.Value, itemType);
 			}
 			json.WriteEndObject();
 		}

@@ -151,7 +151,7 @@ namespace zoo
 	{
 		public uint id;
 		public string idlabel;
-		public System.Collections.Generic.List<long> shiftsMsecs = new System.Collections.Generic.List<long>();
+		public List<long> shiftsMsecs = new List<long>();
 	}
 
 	public class Settings
