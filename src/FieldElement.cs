@@ -480,8 +480,10 @@ namespace raksha
                     varType = "Ref<" + this.table + ">";
                     break;
                 case FieldType.Embedded:
-                case FieldType.ExtensionDictionary:
                     varType = this.table;
+                    break;
+                case FieldType.ExtensionDictionary:
+                    varType = this.table ?? "StringKeyStringValuePair";
                     break;
                 default:
                     varType = this.type.ToString();

@@ -456,7 +456,7 @@ namespace raksha
 								object cachedRowData;
 								if (newerThan != null
 								    && new FileInfo(filePath).LastWriteTime < newerThan
-								    && keyToRow.TryGetValue(Path.GetFileNameWithoutExtension(filePath), out cachedRowData)) {
+								    && keyToRow.Remove(Path.GetFileNameWithoutExtension(filePath), out cachedRowData)) {
 									
 									//data row already exists, skip reading it
 									rowData.Add(cachedRowData);
@@ -511,9 +511,12 @@ namespace raksha
 									}
 								}//endif newerThan
 							}
+							// Rows still held here were dropped or read again: either is a change.
+							if (keyToRow.Count > 0) found = true;
 						} else {
-							// A missing table folder empties the table but does not count as a
-							// change.
+							// A missing table folder empties the table; a row held in memory that
+							// it drops counts as a change.
+							if (rowData.Count > 0) found = true;
 							rowData.Clear();
 							if (onWarn != null) {
 								onWarn("Failed to find directory " + tablePath);

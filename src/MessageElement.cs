@@ -277,7 +277,7 @@ namespace raksha
                     int inherit = Array.FindIndex(fields, item => item.name == baseField);
 
                     //get the message attached to this field type.
-                    MessageElement ourMessage = schema.GetMessage(fields[inherit].table, this.package.name);
+                    MessageElement ourMessage = schema.GetReferringMessage(this, fields[inherit]);
 
                     FieldElement[] otherFields = ourMessage.fields;
                     // The base field is swapped for the base message's fields. For example, fields

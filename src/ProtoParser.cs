@@ -194,7 +194,7 @@ namespace raksha
 		{
 			// Groups: 1 = label, 2 = type name, 3 = field name, 4 = tag, 6 = the text inside the
 			// brackets.
-			var m = Regex.Match(text, "(repeated|required|optional)\\s+(\\w+[\\w\\d.]*)\\s+(\\w+[\\w\\d]*)\\s*\\=\\s*([\\d]+)\\s*(\\[(.*?)\\])?\\s*;");
+			var m = Regex.Match(text, "^(repeated|required|optional)\\s+(\\w+[\\w\\d.]*)\\s+(\\w+[\\w\\d]*)\\s*\\=\\s*([\\d]+)\\s*(\\[(.*?)\\])?\\s*;");
 			if (m == null || !m.Success) Err("Failed to parse field " + text);
 			index += m.Value.Length;
 			

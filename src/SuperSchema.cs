@@ -501,7 +501,7 @@ public class SuperSchema {
                         var tableMessage = f.tableMessage;
                         if (tableMessage != null ) {
                             var tableDatabase = tableMessage.schema.GetRootMessage();
-                            var refereeField = tableDatabase.GetDatabaseField(f.table, f.tableField);
+                            var refereeField = tableDatabase?.GetDatabaseField(f.table, f.tableField);
                             if (refereeField == null) {
                                 if (string.IsNullOrEmpty(f.tableField)) {
                                     problems.Add(e.message.name + "." + f.name + " column to non-existant table column " + f.table + "." + f.column);
@@ -1034,8 +1034,8 @@ public class SuperSchema {
         public object value;
         /// <summary>
         /// Path element for an entry: a repeated field without an index gives its name, an embedded
-        /// item whose message has a primary key gives that key's value as text, a repeated item
-        /// otherwise gives its index, and anything else gives the field name.
+        /// item whose message has a primary key gives that key's value as text (unless the item is
+        /// null), a repeated item otherwise gives its index, and anything else gives the field name.
         /// </summary>
         public string GetPathElement() {
             if (field == null) return null;
@@ -1045,7 +1045,7 @@ public class SuperSchema {
             }
             if (field.type == FieldType.Embedded && field.tableMessage != null && string.IsNullOrEmpty(field.tableMessage.primaryKey) == false) {
                 FieldElement primaryKey = field.tableMessage.GetPrimaryKey();
-                if (primaryKey != null && primaryKey.field != null) {
+                if (primaryKey != null && primaryKey.field != null && value != null) {
                     // Appending an empty string turns the key value into text; a null key becomes
                     // an empty string.
                     return primaryKey.field.GetValue(value) + "";

@@ -28,9 +28,9 @@ namespace raksha
 
 		public static string StripComments(string text)
 		{
+			// Both kinds are removed in one pass from left to right, so whichever opens first wins.
 			// A "//" comment runs to the line break, or to the end of the text on the last line.
-			text = Regex.Replace(text, "//.*?(\\r|\\n|$)", "\n");
-			text = Regex.Replace(text, "/\\*.*?\\*/", "", RegexOptions.Singleline);
+			text = Regex.Replace(text, "//.*?(\\r|\\n|$)|/\\*.*?\\*/", m => m.Value.StartsWith("//") ? "\n" : "", RegexOptions.Singleline);
 			return text.Trim();
 		}
 

@@ -105,6 +105,14 @@ namespace raksha.Tests
 			Assert.Same(keeper, read.keepers.Single());
 			Assert.Same(leo, read.animals.Single(a => a.id == "a2"));
 			Assert.Equal("Ava", read.animals.Single(a => a.id == "a1").name);
+
+			File.SetLastWriteTime(adaFile, since.AddMinutes(-1));
+			File.Delete(Path.Combine(data, "keepers", "7.json"));
+			Assert.True(bridge.ReadAllInto(read, since));
+			Assert.Empty(read.keepers);
+			Directory.Delete(Path.Combine(data, "owners"), true);
+			Assert.True(bridge.ReadAllInto(read, since));
+			Assert.Empty(read.owners);
 		}
 
 		[Fact]
@@ -167,6 +175,12 @@ namespace raksha.Tests
 				.Select(stack => string.Join("/", stack.Skip(1).Select(o => o.GetPathElement()))).ToList();
 			Assert.Contains("a2/name", paths);
 			Assert.Contains("settings/schedule/hours", paths);
+			var nullRowPaths = new List<string>();
+			zoo.WalkAll(root, new zoo.Zoo { keepers = new zoo.Keeper[] { null } }, stack => {
+				nullRowPaths.Add(stack.Last().GetPathElement());
+				return SuperSchema.WalkResult.Continue;
+			});
+			Assert.Equal(new[] { "version", "settings", "tags", "animals", "keepers", "0", "owners" }, nullRowPaths);
 
 			Assert.Equal(new[] { "open", "schedule.hours" },
 			             zoo.WalkEmbedded(Message(zoo, "Settings")).Select(stack => string.Join(".", stack.Select(f => f.name))));

@@ -44,6 +44,9 @@ namespace raksha.Tests
 			 {"message": {"name": "Shape", "fields": [{"name": "id", "tag": 1}]}},
 			 {"message": {"name": "Circle", "baseClass": "Shape", "baseClassTag": 5, "fields": [
 			   {"name": "radius", "tag": 1, "type": "Double"}]}},
+			 {"message": {"name": "Visit", "baseField": "owner", "fields": [
+			   {"name": "owner", "tag": 1, "type": "Embedded", "table": "Owner", "tablePackage": "common"},
+			   {"name": "day", "tag": 2}]}},
 			 {"enumeration": {"name": "Mood", "defaultValue": "Calm", "values": [
 			   {"name": "Calm", "tag": 0}, {"name": "Angry", "tag": 1}]}}
 			]

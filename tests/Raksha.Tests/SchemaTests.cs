@@ -10,7 +10,7 @@ namespace raksha.Tests
 	public class ProtoTests
 	{
 		const string PetsProto = "package pets;\n"
-			+ "/* a block\n   comment */\n"
+			+ "/* a block\n   comment, see http://pets.example */\n"
 			+ "message Person {\n"
 			+ "  enum Mood { CALM = 0; ANGRY = 1; }\n"
 			+ "  required string name = 1; // the name\n"
@@ -48,6 +48,7 @@ namespace raksha.Tests
 		{
 			Assert.StartsWith("Unhandled type: service", Assert.Throws<Exception>(() => ProtoParser.Parse("package a;\nservice S {}")).Message);
 			Assert.Equal("Not supported field type fixed32", Assert.Throws<Exception>(() => ProtoParser.Parse("package a;\nmessage M { optional fixed32 x = 1; }")).Message);
+			Assert.StartsWith("Failed to parse field", Assert.Throws<Exception>(() => ProtoParser.Parse("package a;\nmessage M {\n  optional string name;\n  optional int32 size = 2;\n}")).Message);
 		}
 
 		[Fact]
@@ -95,12 +96,16 @@ namespace raksha.Tests
 		[Fact]
 		public void LoadReportsEveryProblemInOneException()
 		{
-			string dir = Path.GetDirectoryName(Write(Path.Combine(NewDir(), "bad", "bad.json"), """
-				[{"package": {"name": "bad"}},
+			string top = NewDir();
+			Write(Path.Combine(top, "common", "common.json"), CommonSchema);
+			string dir = Path.GetDirectoryName(Write(Path.Combine(top, "bad", "bad.json"), """
+				[{"package": {"name": "bad"}, "dependencies": ["../common"]},
 				 {"message": {"name": "Root", "database": [{"name": "things", "table": "Thing", "tag": 1}]}},
 				 {"message": {"name": "Thing", "fields": [
 				   {"name": "id", "tag": 1}, {"name": "other", "tag": 1},
-				   {"name": "ghost", "tag": 2, "type": "Embedded", "table": "Nothing"}]}},
+				   {"name": "ghost", "tag": 2, "type": "Embedded", "table": "Nothing"},
+				   {"name": "owner", "tag": 3, "type": "Reference", "table": "Owner", "tablePackage": "common"},
+				   {"name": "sizes", "tag": 4, "type": "Int32", "packed": true}]}},
 				 {"enumeration": {"name": "Size", "defaultValue": "Huge", "values": [{"name": "Small", "tag": 0}]}}]
 				"""));
 
@@ -110,6 +115,8 @@ namespace raksha.Tests
 			Assert.Contains("Thing.other tag 1 colliding with id", message);
 			Assert.Contains("Type not found: Nothing", message);
 			Assert.Contains("Enumeration 'Size' has invalid default value: 'Huge'", message);
+			Assert.Contains("Thing.owner column to non-existant table column Owner", message);
+			Assert.Contains("Only repeated fields can be packed: Thing 'sizes'", message);
 		}
 	}
 
@@ -200,6 +207,8 @@ namespace raksha.Tests
 			Assert.Equal("<b>keeper</b>\tRef<Keeper>", Field(Message(zoo, "Animal"), "keeper").ToRichDescriptiveString());
 			Assert.Equal("<b>animals</b>\tList<Animal>", Field(root, "animals").ToRichDescriptiveString());
 			Assert.Equal("<b>shifts</b>\tDateTime[]", Field(Message(zoo, "Keeper"), "shifts").ToRichDescriptiveString());
+			Assert.Equal("<b>extensions</b>\tList<StringKeyStringValuePair>", Field(Message(zoo, "Animal"), "extensions").ToRichDescriptiveString());
+			Assert.Equal(new[] { "id", "day" }, Message(zoo, "Visit").GetAllFields().Select(f => f.name));
 
 			var animals = Field(root, "animals");
 			animals.indexes = new IndexField[0];
