@@ -300,7 +300,7 @@ namespace raksha
                     {
                         result = "new DateTime(" + result + ")";
                     }
-                    if (fieldElement.type == FieldType.String || fieldElement.type == FieldType.Formula)
+                    if (fieldElement.type == FieldType.String || fieldElement.type == FieldType.Colour || fieldElement.type == FieldType.Formula)
                     {
                         result = "\"" + result + "\"";
                     }

@@ -98,8 +98,8 @@ namespace raksha
 
 		/// <summary>
 		/// Only directory paths are checked; single .proto or .json file paths never trigger a full
-		/// reload. The newest timestamps run across all folders, so a folder is stale when any
-		/// earlier-checked folder has a .json or .proto file newer than this folder's cache.
+		/// reload. The newest schema file timestamp runs across all folders, so a folder is stale when
+		/// it or any earlier-checked folder has a .json or .proto file newer than this folder's own cache.
 		/// </summary>
 		bool ShouldFullReload(System.Collections.Generic.IEnumerable<string> schemaPaths)
 		{
@@ -123,7 +123,7 @@ namespace raksha
 
                     if(File.Exists(lastCachedFile))
                     {
-                        cachedFileLatest = Math.Max(cachedFileLatest, new FileInfo(lastCachedFile).LastWriteTime.Ticks);
+                        cachedFileLatest = new FileInfo(lastCachedFile).LastWriteTime.Ticks;
 
                         if(schemaFileLatest > cachedFileLatest)
                             return true;    // out of date

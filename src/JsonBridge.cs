@@ -46,14 +46,22 @@ namespace raksha
 				MessageElement dirMessage = dirField.tableMessage;
 				FieldInfo primProp = dirType.GetField(dirMessage.primaryKey);
 				
-				if (primProp == null && onError != null) onError("Failed to find primary key property: " + dirMessage.name + "." + dirMessage.primaryKey + " in " + dirType);
+				if (primProp == null && onError != null) { onError("Failed to find primary key property: " + dirMessage.name + "." + dirMessage.primaryKey + " in " + dirType); continue; }
 				
+				var ids = new HashSet<string>();
 				foreach (var x in arr) {
 					// A null primary key value throws here; reading rejects empty and zero ids, so
 					// such rows do not survive a round trip.
 					string id = primProp.GetValue(x).ToString();
 					WritePath(dirField.name, id, x);
+					ids.Add(id);
 				}
+				// A row file whose id is no longer in the table is removed, so the row is not read back.
+				string dirPath = Path.Combine(RootPath, dirField.name);
+				if (Directory.Exists(dirPath))
+					foreach (string file in Directory.GetFiles(dirPath, "*.json"))
+						if (Path.GetFileNameWithoutExtension(file).Length > 0 && !ids.Contains(Path.GetFileNameWithoutExtension(file)))
+							WritePath(dirField.name, Path.GetFileNameWithoutExtension(file), null);
 
 			}
 			
@@ -408,6 +416,7 @@ namespace raksha
 						if (primaryInfo == null) {
 							string msg = "Primary id field could not be found for  " + rowMessage.name + " -> " + primaryField.name;
 							if (onError != null) onError(msg); else throw new Exception(msg);
+							continue;
 						}
 						
 						// The current array is copied so existing rows can be looked up by key

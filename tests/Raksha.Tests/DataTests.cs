@@ -82,6 +82,14 @@ namespace raksha.Tests
 			Assert.Equal(1000L, readAda.bornMsecs);
 			Assert.Equal(new[] { "colour=\"grey\"", "legs=4" },
 			             readAda.extensions.Where(e => !e.key.StartsWith("=")).Select(e => e.key + "=" + e.value).OrderBy(s => s));
+
+			var fewer = SampleZoo();
+			fewer.animals = fewer.animals.Take(1).ToArray();
+			fewer.keepers = new zoo.Keeper[0];
+			bridge.WriteAll(fewer);
+			read = bridge.ReadAll<zoo.Zoo>();
+			Assert.Equal(new[] { "a1" }, read.animals.Select(a => a.id));
+			Assert.Empty(read.keepers);
 		}
 
 		[Fact]

@@ -41,7 +41,8 @@ namespace raksha.Tests
 			   {"name": "open", "tag": 1, "type": "Boolean"},
 			   {"name": "schedule", "tag": 2, "type": "Embedded", "table": "Schedule", "contract": "Required"}]}},
 			 {"message": {"name": "Schedule", "fields": [{"name": "hours", "tag": 1, "type": "Int32"}]}},
-			 {"message": {"name": "Shape", "fields": [{"name": "id", "tag": 1}]}},
+			 {"message": {"name": "Shape", "fields": [{"name": "id", "tag": 1},
+			   {"name": "colour", "tag": 2, "type": "Colour", "defaultValue": "red"}]}},
 			 {"message": {"name": "Circle", "baseClass": "Shape", "baseClassTag": 5, "fields": [
 			   {"name": "radius", "tag": 1, "type": "Double"}]}},
 			 {"message": {"name": "Visit", "baseField": "owner", "fields": [

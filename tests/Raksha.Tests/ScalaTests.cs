@@ -48,6 +48,7 @@ namespace raksha.Tests
 			Assert.Equal("zoo.IAnimal", animals.scalaType);
 			Assert.Equal("StringKeyStringValuePair", Field(animal, "extensions").Scala.scalaType);
 			Assert.Equal("DATETIME", Field(animal, "born").Scala.SerializerPrefix);
+			Assert.Equal("\"red\"", Field(Message(zoo, "Shape"), "colour").Scala.DefaultValue);
 
 			var lion = Message(zoo, "Lion").Scala;
 			Assert.Equal("IAnimal", animal.Scala.InterfaceName);

@@ -149,6 +149,11 @@ namespace raksha.Tests
 			var third = Load(dir, cache);
 			Assert.True(third.ForceFullLoad);
 			Assert.Contains("nickname", Message(third.GetSchemaByPackage("zoo"), "Keeper").fields.Select(f => f.name));
+
+			// A fresh cache of an earlier folder does not hide this folder's stale one.
+			File.SetLastWriteTime(Path.Combine(cache, "common.json"), DateTime.Now.AddMinutes(3));
+			File.SetLastWriteTime(file, DateTime.Now.AddMinutes(2));
+			Assert.True(HyperSchema.Load(new[] { Path.Combine(dir, "schemas", "common"), Path.GetDirectoryName(file) }, cache).ForceFullLoad);
 		}
 
 		[Fact]
