@@ -59,9 +59,10 @@ namespace raksha
 				// A row file whose id is no longer in the table is removed, so the row is not read back.
 				string dirPath = Path.Combine(RootPath, dirField.name);
 				if (Directory.Exists(dirPath))
-					foreach (string file in Directory.GetFiles(dirPath, "*.json"))
-						if (Path.GetFileNameWithoutExtension(file).Length > 0 && !ids.Contains(Path.GetFileNameWithoutExtension(file)))
-							WritePath(dirField.name, Path.GetFileNameWithoutExtension(file), null);
+					foreach (string file in Directory.GetFiles(dirPath, "*.json")) {
+						string fileId = Path.GetFileNameWithoutExtension(file);
+						if (fileId.Length > 0 && !ids.Contains(fileId)) WritePath(dirField.name, fileId, null);
+					}
 
 			}
 			
