@@ -23,7 +23,7 @@ namespace raksha
         /// DateTime and Duration fields bind to name + "Msecs". For example, "created" binds to
         /// "createdMsecs".
         /// </summary>
-        public const string MSECS_SUFFUX = "Msecs";
+        public const string MSECS_SUFFIX = "Msecs";
 
         [DefaultValue(null)]
         public string name = null;
@@ -331,7 +331,7 @@ namespace raksha
                     // the plain name is tried.
                     if (type == FieldType.DateTime || type == FieldType.Duration)
                     {
-                        _field = csType.GetField(name + MSECS_SUFFUX);
+                        _field = csType.GetField(name + MSECS_SUFFIX);
                     }
 
                     //if we havent got a field or there is nothing else to find

@@ -29,8 +29,8 @@ namespace raksha
         {
             // The database array must be set. Fields are dropped by matching tag only, so a local
             // field that shares a tag with any database field goes too, whatever its table.
-            List<FieldElement> databaseFIelds = this.database.ToList();
-            fields = fields.ToList().Where( f => !databaseFIelds.Exists( element => element.tag == f.tag )).ToArray();
+            List<FieldElement> databaseFields = this.database.ToList();
+            fields = fields.ToList().Where( f => !databaseFields.Exists( element => element.tag == f.tag )).ToArray();
         }
 
         [JsonIgnore]

@@ -8,7 +8,7 @@ namespace raksha
 		/// <summary>
 		/// baseClassTag of the Unknown subtype made for every polymorphic message.
 		/// </summary>
-		public const int ReservedBaseClassTagUnnown = 0;
+		public const int ReservedBaseClassTagUnknown = 0;
 		/// <summary>
 		/// baseClassTag of the polymorphic base type itself.
 		/// </summary>

@@ -156,10 +156,10 @@ public class SuperSchema {
         foreach (TopLevelElement element in elements) {
             if (element.message != null) {
                 if (element.message.baseField != null) {
-                    FieldElement referedField = element.message.fields.FirstOrDefault(delegate (FieldElement item) {
+                    FieldElement referredField = element.message.fields.FirstOrDefault(delegate (FieldElement item) {
                             return item.name == element.message.baseField;
                         });
-                    if (referedField == null) {
+                    if (referredField == null) {
                         problems.Add(element.message.name + " base field " + element.message.baseField + " missing");
                     }
                 }
@@ -667,8 +667,8 @@ public class SuperSchema {
 
                     // The Unknown tag is allowed only for messages whose name starts with
                     // "Unknown".
-                    if (te.message.baseClassTag == RakshaConstants.ReservedBaseClassTagUnnown && !te.message.name.StartsWith("Unknown")) {
-                        problems.Add("Subtypes cannot use baseClassTag " + RakshaConstants.ReservedBaseClassTagUnnown + " is reserved for unknown subclass types. Type: " + te.message.name);
+                    if (te.message.baseClassTag == RakshaConstants.ReservedBaseClassTagUnknown && !te.message.name.StartsWith("Unknown")) {
+                        problems.Add("Subtypes cannot use baseClassTag " + RakshaConstants.ReservedBaseClassTagUnknown + " is reserved for unknown subclass types. Type: " + te.message.name);
                     }
                     // The Default tag is allowed only for the base message itself.
                     if (te.message.baseClassTag == RakshaConstants.ReservedBaseClassTagDefault && te.message.name != baseMessage.name) {
