@@ -531,7 +531,7 @@ namespace raksha
                 if (field.type == FieldType.Reference)
                 {
                     // append _id at the end...
-                    field.field = msgType.GetField(field.name + "_id");
+                    field.field = msgType.GetField(field.name + FieldElement.REFERENCE_SUFFIX);
                 }
 
                 // not found yet, look for the field by name.

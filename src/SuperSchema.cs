@@ -687,15 +687,15 @@ public class SuperSchema {
                 MessageElement child = GetMessage("Unknown" + te.message.name, te.message.package.name);
                 if (child != null) {
                     // An explicitly declared Unknown subtype must use baseClassTag 0.
-                    if (child.baseClassTag != 0) {
-                        problems.Add("Explicit Unknown has incorrect baseClassTag Type: "+te.message.name+", "+0);
+                    if (child.baseClassTag != RakshaConstants.ReservedBaseClassTagUnknown) {
+                        problems.Add("Explicit Unknown has incorrect baseClassTag Type: "+te.message.name+", "+RakshaConstants.ReservedBaseClassTagUnknown);
                     }
                 } else {
                     newElems.Add( new MessageElement() {
                         baseClassPackage = te.message.package.name,
                         baseClass = te.message.name,
                         name = "Unknown" + te.message.name,
-                        baseClassTag = 0,
+                        baseClassTag = RakshaConstants.ReservedBaseClassTagUnknown,
                         package = te.message.package
                     });
                 }
