@@ -82,11 +82,11 @@ namespace raksha
 		/// </summary>
 		public bool Exists(string tableName, string id)
 		{
-			string Dir = Path.Combine(RootPath, tableName);
-			Directory.CreateDirectory(Dir);
+			string dir = Path.Combine(RootPath, tableName);
+			Directory.CreateDirectory(dir);
 			
-			string Path0 = Path.Combine(Dir, id + ".json");
-			return File.Exists(Path0);
+			string filePath = Path.Combine(dir, id + ".json");
+			return File.Exists(filePath);
 		}
 		
 		/// <summary>
@@ -110,13 +110,13 @@ namespace raksha
 		/// </summary>
 		public string GetPathFor(string tableName, string id)
 		{
-			string Dir = RootPath;
+			string dir = RootPath;
 			if (!String.IsNullOrEmpty(tableName)) {
-				Dir = Path.Combine(Dir, tableName);
+				dir = Path.Combine(dir, tableName);
 			}
-			Directory.CreateDirectory(Dir);
+			Directory.CreateDirectory(dir);
 			
-			return Path.Combine(Dir, id + ".json");
+			return Path.Combine(dir, id + ".json");
 		}
 
 		/// <summary>
@@ -125,7 +125,7 @@ namespace raksha
 		/// </summary>
 		public void WritePath(string tableName, string id, object value)
 		{
-			string Path0 = GetPathFor(tableName, id);
+			string filePath = GetPathFor(tableName, id);
 		
 			//	if (root+v2) summarize to root
 			bool isRoot = tableName == null && id == "root";
@@ -134,18 +134,18 @@ namespace raksha
 			}
 
 			if (value != null) {
-				if (onInfo != null) onInfo("Writing " + Path0);
+				if (onInfo != null) onInfo("Writing " + filePath);
 				var settings = GetJsonWriterSettings();				
 				// For object files the id is passed as the table name, which is the root field's
 				// name; root.json holds only plain root fields, so it has nothing to inline.
 				var newValue = isRoot ? value : InlineExtensions(tableName ?? id, value);
 				
 				string json = RakshaJson.Serialize(newValue, settings);
-				File.WriteAllText(Path0, json);
+				File.WriteAllText(filePath, json);
 				
 			} else {
-				if (onInfo != null) onInfo("Removing " + Path0);
-				File.Delete(Path0);
+				if (onInfo != null) onInfo("Removing " + filePath);
+				File.Delete(filePath);
 			}
 		}
 		
@@ -225,16 +225,16 @@ namespace raksha
 		/// </summary>
 		bool PopulateRootConfig(object config, DateTime? newerThan)
 		{
-			string File0 = Path.Combine(RootPath, "root.json");
-			if (!File.Exists(File0)) {
-				File.WriteAllText(File0, "{}");
-			} else if (newerThan != null && new FileInfo(File0).LastWriteTime < newerThan) {
+			string rootFile = Path.Combine(RootPath, "root.json");
+			if (!File.Exists(rootFile)) {
+				File.WriteAllText(rootFile, "{}");
+			} else if (newerThan != null && new FileInfo(rootFile).LastWriteTime < newerThan) {
 				return false;
 			}
-			var Txt = File.ReadAllText(File0);
-			if (String.IsNullOrEmpty(Txt)) return true;
+			var text = File.ReadAllText(rootFile);
+			if (String.IsNullOrEmpty(text)) return true;
 			
-			var root = RakshaJson.Deserialize<Dictionary<string, object>>(Txt);
+			var root = RakshaJson.Deserialize<Dictionary<string, object>>(text);
 
 			foreach (var rootField in schema.GetRootFields()) {
 				object value;
@@ -354,22 +354,22 @@ namespace raksha
 					
 					FieldInfo fieldInfo = configType.GetField(objField.name);
 					if (fieldInfo != null) {
-						string File0 = Path.Combine(RootPath, objField.name + ".json");
+						string objectFile = Path.Combine(RootPath, objField.name + ".json");
 						
-						if (!File.Exists(File0)) {
+						if (!File.Exists(objectFile)) {
 							// A repeated root field is an array file, any other an object file.
 							bool isArray = fieldInfo.FieldType.IsArray;
-							File.WriteAllText(File0, isArray ? "[]" : "{}");
+							File.WriteAllText(objectFile, isArray ? "[]" : "{}");
 							
-							object EmptyData = isArray ? Array.CreateInstance(fieldInfo.FieldType.GetElementType(), 0) : Activator.CreateInstance(fieldInfo.FieldType); 
-							if (onWarn != null) onWarn("No json file found for " + File0);
-							fieldInfo.SetValue(config, EmptyData);
+							object emptyData = isArray ? Array.CreateInstance(fieldInfo.FieldType.GetElementType(), 0) : Activator.CreateInstance(fieldInfo.FieldType); 
+							if (onWarn != null) onWarn("No json file found for " + objectFile);
+							fieldInfo.SetValue(config, emptyData);
 							
 							found = true;
-						} else if (newerThan == null || new FileInfo(File0).LastWriteTime > newerThan.Value){
+						} else if (newerThan == null || new FileInfo(objectFile).LastWriteTime > newerThan.Value){
 							
 							try {
-								var json = File.ReadAllText(File0);
+								var json = File.ReadAllText(objectFile);
 								var data = RakshaJson.Deserialize(json, fieldInfo.FieldType);
 								fieldInfo.SetValue(config, data);
 								found = true;
@@ -377,7 +377,7 @@ namespace raksha
 							} catch (Exception ex) {
 								// Unlike table rows, a bad object file always throws, even when
 								// onError is subscribed.
-								throw new Exception("Failed to load " + File0, ex);
+								throw new Exception("Failed to load " + objectFile, ex);
 							}
 						}
 					} else {
