@@ -52,35 +52,35 @@ namespace raksha
         /// <param name="schemaPaths"></param>
         public static HyperSchema Load( IEnumerable<string> schemaPaths, string cacheDir = null, bool forceFullLoad = false, string name = null )
         {
-            HyperSchema metaSchema = new HyperSchema( name );
-            metaSchema.CacheDir = cacheDir;
+            HyperSchema hyperSchema = new HyperSchema( name );
+            hyperSchema.CacheDir = cacheDir;
             // A full reload is forced when any schema folder's cache is missing or older than its
             // newest .json or .proto file; the flag then also causes the caches to be rewritten after
             // linking.
-            metaSchema.ForceFullLoad = forceFullLoad || metaSchema.ShouldFullReload( schemaPaths );
+            hyperSchema.ForceFullLoad = forceFullLoad || hyperSchema.ShouldFullReload( schemaPaths );
 
             try
             {
                 foreach( string schemaPath in schemaPaths )
                 {
-                    metaSchema.Parse( schemaPath );
+                    hyperSchema.Parse( schemaPath );
                 }
 
-                metaSchema.LoadContent();
+                hyperSchema.LoadContent();
             }
             catch( Exception ex )
             {
                 // Exceptions are folded into Problems so that one thrown error and every collected
                 // problem are reported together in a single exception below.
-                metaSchema.Problems.Add( "EXCEPTION: " + ex.Message + "\n" + ex.StackTrace );
+                hyperSchema.Problems.Add( "EXCEPTION: " + ex.Message + "\n" + ex.StackTrace );
             }
 
-            if( metaSchema.Problems.Count > 0 )
+            if( hyperSchema.Problems.Count > 0 )
             {
-                throw new Exception( "Error loading schemas: " + string.Join( "\n", metaSchema.Problems.ToArray() ) );
+                throw new Exception( "Error loading schemas: " + string.Join( "\n", hyperSchema.Problems.ToArray() ) );
             }
 
-            return metaSchema;
+            return hyperSchema;
         }
 
         public string CacheDir { get; private set; }
@@ -119,11 +119,11 @@ namespace raksha
                     }
 
                     // Do we not have any cache file?
-                    string lastCachedFile = GetCachedPath(Path.GetFileNameWithoutExtension(path));
+                    string cachedFile = GetCachedPath(Path.GetFileNameWithoutExtension(path));
 
-                    if(File.Exists(lastCachedFile))
+                    if(File.Exists(cachedFile))
                     {
-                        cachedFileLatest = new FileInfo(lastCachedFile).LastWriteTime.Ticks;
+                        cachedFileLatest = new FileInfo(cachedFile).LastWriteTime.Ticks;
 
                         if(schemaFileLatest > cachedFileLatest)
                             return true;    // out of date
@@ -450,9 +450,9 @@ namespace raksha
 		/// Default values are left out of the output, keeping the cache small; reading it back must
 		/// rely on the same defaults.
 		/// </summary>
-		private void SaveCombined( string schemaFileBasename, List<TopLevelElement> elements )
+		private void SaveCombined( string cacheFile, List<TopLevelElement> elements )
 		{
-			using( StreamWriter sw = new StreamWriter( schemaFileBasename, false, new UTF8Encoding( false /* no byte order mark */ ) ) )
+			using( StreamWriter sw = new StreamWriter( cacheFile, false, new UTF8Encoding( false /* no byte order mark */ ) ) )
 			{
 				using( var writer = new JsonFx.Json.JsonWriter( sw, new JsonFx.Json.JsonWriterSettings { PrintDefaults = false } ) )
 				{

@@ -203,9 +203,9 @@ namespace raksha
 
 			string defVal = null;
 			if (m.Groups.Count >= 6) {
-				string nums = m.Groups[6].ToString();
-				if (nums.Length > 0) {
-					var dm = Regex.Match(nums, "default\\s*=\\s*(.*?)(;|,|$)");
+				string options = m.Groups[6].ToString();
+				if (options.Length > 0) {
+					var dm = Regex.Match(options, "default\\s*=\\s*(.*?)(;|,|$)");
 					if (dm != null && dm.Success) {
 						defVal = dm.Groups[1].ToString();
 						if (type == FieldType.String && defVal.Length >= 2) {

@@ -70,20 +70,20 @@ public class SuperSchema {
     /// ResolveReferences has filled tableType.
     /// </summary>
     public IEnumerable<SuperSchema> GetDependencies() {
-        HashSet<SuperSchema> schema = new HashSet<SuperSchema>();
+        HashSet<SuperSchema> schemas = new HashSet<SuperSchema>();
 
         foreach (var element in elements) {
             if (element.message != null) {
                 foreach (var field in element.message.fields) {
                     if (field.tableType != null && field.tableType.schema != null) {
-                        schema.Add(field.tableType.schema);
+                        schemas.Add(field.tableType.schema);
                     }
                 }
             }
         }
-        schema.Remove(this);
-        schema.Remove(null);
-        return schema;
+        schemas.Remove(this);
+        schemas.Remove(null);
+        return schemas;
     }
 
     public MessageElement GetReferringMessage(MessageElement message, FieldElement field) {
@@ -249,16 +249,16 @@ public class SuperSchema {
     /// <summary>
     /// Polymorphic messages may not use the two field tags reserved for the polymorphism container.
     /// </summary>
-    private void ValidatePolymorphic(List<string> messages) {
+    private void ValidatePolymorphic(List<string> problems) {
         foreach (TopLevelElement te in elements) {
             if (te.message != null) {
                 if (te.message.polymorphic) {
 
-                    var problems = from f in te.message.fields
+                    var reservedFields = from f in te.message.fields
                         where ( f.tag == RakshaConstants.ReservedFieldNumberPolymorphicContent || f.tag == RakshaConstants.ReservedFieldNumberPolymorphicId)
                             select f;
-                    foreach (var field in problems) {
-                        messages.Add(string.Format("Field tag id {0} {1} is reserved for polymorphism container", field.tag, field.name));
+                    foreach (var field in reservedFields) {
+                        problems.Add(string.Format("Field tag id {0} {1} is reserved for polymorphism container", field.tag, field.name));
                     }
                 }
             }
@@ -268,15 +268,15 @@ public class SuperSchema {
     private void ValidatePacked(List<string> problems) {
         foreach (TopLevelElement element in elements) {
             if (element.message != null) {
-                foreach (var me in element.message.fields) {
-                    if (me.packed && me.IsRepeated == false) {
-                        problems.Add("Only repeated fields can be packed: " + element.message.name + " '" + me.name + "'");
+                foreach (var fe in element.message.fields) {
+                    if (fe.packed && fe.IsRepeated == false) {
+                        problems.Add("Only repeated fields can be packed: " + element.message.name + " '" + fe.name + "'");
                     }
-                    if (me.packed && me.type == FieldType.Enumeration) {
-                        problems.Add("Sorry I was lazy, please add packing support for enums, it'll save you maybe 50% data, only CS support needed: " + element.message.name + " '" + me.name + "'");
+                    if (fe.packed && fe.type == FieldType.Enumeration) {
+                        problems.Add("Sorry I was lazy, please add packing support for enums, it'll save you maybe 50% data, only CS support needed: " + element.message.name + " '" + fe.name + "'");
                     }
-                    if (me.useCsharpList && me.type == FieldType.Enumeration) {
-                        problems.Add("Sorry I was lazy, please add useCsharpList support for enums" + element.message.name + " '" + me.name + "'");
+                    if (fe.useCsharpList && fe.type == FieldType.Enumeration) {
+                        problems.Add("Sorry I was lazy, please add useCsharpList support for enums" + element.message.name + " '" + fe.name + "'");
                     }
                 }
             }
@@ -295,14 +295,14 @@ public class SuperSchema {
                     problems.Add("Invalid message name: '" + te.message.name + "'");
                 }
 				fieldNames.Clear();
-                foreach (var me in te.message.fields) {
-                    if (!IsValidName(me.name)) {
-                        problems.Add(te.message.name + " invalid value name: '" + me.name + "'");
+                foreach (var fe in te.message.fields) {
+                    if (!IsValidName(fe.name)) {
+                        problems.Add(te.message.name + " invalid value name: '" + fe.name + "'");
                     }
-					if(fieldNames.Contains(me.name)) {
-						problems.Add(te.message.name + "." + me.name + " field name already used.");
+					if(fieldNames.Contains(fe.name)) {
+						problems.Add(te.message.name + "." + fe.name + " field name already used.");
 					} else {
-						fieldNames.Add(me.name);
+						fieldNames.Add(fe.name);
 					}
                 }
             }
@@ -1089,7 +1089,7 @@ public class SuperSchema {
             return;
         }
 
-        // The outermost call seeds the stack with the root object so stack[sl - 1] always names
+        // The outermost call seeds the stack with the root object so stack[depth - 1] always names
         // the container of the current field.
         if (stack == null) {
             stack = new List<IterateObject>();
@@ -1102,7 +1102,7 @@ public class SuperSchema {
             }
             IterateObject state = new IterateObject() { field = field, value = field.field.GetValue(obj) };
             
-            var sl = stack.Count;
+            var depth = stack.Count;
 
             stack.Add(state);
 
@@ -1113,12 +1113,12 @@ public class SuperSchema {
             if (field.contract == FieldContract.Repeated) {
 
                 // A null list for a repeated field throws here.
-                var cc = (IList)state.value;
-                for (var i = 0; i < cc.Count; i++) {
+                var items = (IList)state.value;
+                for (var i = 0; i < items.Count; i++) {
 
-                    IterateObject child = new IterateObject() { field = field, value = cc[i] , index = i};
+                    IterateObject child = new IterateObject() { field = field, value = items[i] , index = i};
 
-                    var sl2 = stack.Count;
+                    var childDepth = stack.Count;
 
                     stack.Add(child);
 
@@ -1127,14 +1127,14 @@ public class SuperSchema {
                     // An Updated result replaces the list item in place with whatever the
                     // operation stored in child.value.
                     if ((op & WalkResult.Updated) != 0) {
-                        cc[i] = child.value;
+                        items[i] = child.value;
                     }
 
                     if (field.type == FieldType.Embedded && (op & WalkResult.DontRecurse) == 0) {
                         WalkAll(field.tableMessage, child.value, operation, stack);    
                     }
 
-                    stack.RemoveAt(sl2);
+                    stack.RemoveAt(childDepth);
                 }
                 
                 // The list, possibly with replaced items, is set back onto the object even when no
@@ -1147,7 +1147,7 @@ public class SuperSchema {
                 if ((op & WalkResult.Updated) != 0) {
                     // The container is the previous stack entry, which for a top-level call is the
                     // root object itself.
-                    object container = stack[sl - 1].value;
+                    object container = stack[depth - 1].value;
                     field.field.SetValue(container, state.value);
                 }
 
@@ -1157,7 +1157,7 @@ public class SuperSchema {
             }
             // Restores the stack to its depth before this field so recursion leaves no entries
             // behind.
-            stack.RemoveAt(sl);
+            stack.RemoveAt(depth);
         }
     }
     
@@ -1183,7 +1183,7 @@ public class SuperSchema {
             }
             IterateObject state = new IterateObject() { field = field, value = field.field.GetValue(obj) };
 
-            var sl = stack.Count;
+            var depth = stack.Count;
 
             stack.Add(state);
 
@@ -1191,15 +1191,15 @@ public class SuperSchema {
             if (field.contract == FieldContract.Repeated) {
                 // The list is read a second time from the object; a null list here throws on
                 // Count.
-                var cc = (IList)field.field.GetValue(obj);
-                for (var i = 0; i < cc.Count; i++) {
+                var items = (IList)field.field.GetValue(obj);
+                for (var i = 0; i < items.Count; i++) {
                     
                     // IterateObject is a class, so childstate is the same object already on the
                     // stack; setting its value and index makes the stack top describe the current
                     // item without pushing a new entry.
                     var childstate = state;
 
-                    childstate.value = cc[i];
+                    childstate.value = items[i];
                     childstate.index = i;
 
                     if (field.type == FieldType.Embedded) {
@@ -1229,7 +1229,7 @@ public class SuperSchema {
             }
             // Pops back to the depth before this field so sibling fields start from the same
             // parent context.
-            stack.RemoveAt(sl);
+            stack.RemoveAt(depth);
         }
     }
 
@@ -1253,8 +1253,8 @@ public class SuperSchema {
                 // replacing the list itself.
                 if (o.field.contract == FieldContract.Repeated)
                 {
-                    IList cc = (IList)o.field.field.GetValue(obj);
-                    cc[o.index] = o.value;
+                    IList items = (IList)o.field.field.GetValue(obj);
+                    items[o.index] = o.value;
                 }
                 else
                 {
