@@ -101,7 +101,7 @@ namespace raksha
 		/// reload. The newest schema file timestamp runs across all folders, so a folder is stale when
 		/// it or any earlier-checked folder has a .json or .proto file newer than this folder's own cache.
 		/// </summary>
-		bool ShouldFullReload(System.Collections.Generic.IEnumerable<string> schemaPaths)
+		bool ShouldFullReload(IEnumerable<string> schemaPaths)
 		{
 			long cachedFileLatest = 0;
 			long schemaFileLatest = 0;
@@ -454,7 +454,7 @@ namespace raksha
 		{
 			using( StreamWriter sw = new StreamWriter( cacheFile, false, new UTF8Encoding( false /* no byte order mark */ ) ) )
 			{
-				using( var writer = new JsonFx.Json.JsonWriter( sw, new JsonFx.Json.JsonWriterSettings { PrintDefaults = false } ) )
+				using( var writer = new JsonWriter( sw, new JsonWriterSettings { PrintDefaults = false } ) )
 				{
 					writer.Write( elements );
 				}

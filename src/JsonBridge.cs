@@ -190,7 +190,7 @@ namespace raksha
 										//Decode json value if extension-type says so
 										if (extensionsField.jsonExtensionValues && !extKey.StartsWith("=")) { //Ignore system keys beginning in '='
 											try {
-												extValue = JsonFx.Json.JsonReader.Deserialize(extValue as string);
+												extValue = JsonReader.Deserialize(extValue as string);
 											} catch (Exception){
 												extValue = extensionDict["value"];
 											}
@@ -412,7 +412,7 @@ namespace raksha
 						FieldElement extensionsField = GetExtensionsField(rowMessage);		//Extentions MessageElement
 						
 						FieldElement primaryField = rowMessage.GetPrimaryKey();			//Primary key field
-						System.Reflection.FieldInfo primaryInfo = primaryField.field;
+						FieldInfo primaryInfo = primaryField.field;
 						
 						if (primaryInfo == null) {
 							string msg = "Primary id field could not be found for  " + rowMessage.name + " -> " + primaryField.name;
@@ -422,8 +422,8 @@ namespace raksha
 						
 						// The current array is copied so existing rows can be looked up by key
 						// before the list is rebuilt from disk.
-						ArrayList rowData = new ArrayList((ICollection) fieldInfo.GetValue(config) as IList);
-						string tablePath = System.IO.Path.Combine(RootPath, dirField.name);
+						ArrayList rowData = new ArrayList((ICollection) fieldInfo.GetValue(config));
+						string tablePath = Path.Combine(RootPath, dirField.name);
 						
 						Type rowType = fieldInfo.FieldType.GetElementType();
 						
@@ -451,10 +451,9 @@ namespace raksha
 							rowData.Clear();
 							
 							List<string> files = Directory.GetFiles(tablePath, "*.json").ToList();
-							foreach (string fileName in files) {
+							foreach (string filePath in files) {
 								
 								
-								string filePath = Path.Combine(tablePath, fileName);																
 								if (Path.GetFileNameWithoutExtension(filePath).Length == 0) {
 									continue; //Ignore files with no name (ie .json)
 								}

@@ -30,7 +30,7 @@ namespace raksha
             // The database array must be set. Fields are dropped by matching tag only, so a local
             // field that shares a tag with any database field goes too, whatever its table.
             List<FieldElement> databaseFields = this.database.ToList();
-            fields = fields.ToList().Where( f => !databaseFields.Exists( element => element.tag == f.tag )).ToArray();
+            fields = fields.Where( f => !databaseFields.Exists( element => element.tag == f.tag )).ToArray();
         }
 
         [JsonIgnore]
@@ -92,7 +92,7 @@ namespace raksha
                 // The instance passed in is appended as it is, so later changes such as added
                 // indexes show on the caller's object as well.
                 fMatch = f;
-                FieldElement[] copy = new FieldElement[fields.Length + 1]; ;
+                FieldElement[] copy = new FieldElement[fields.Length + 1];
 
                 fields.CopyTo(copy, 0);
                 copy[fields.Length] = fMatch;

@@ -866,10 +866,9 @@ public class SuperSchema {
         });
         if (index < 0) {
 
-            FieldElement newField = inheritField;
             FieldElement[] temp = new FieldElement[message.inheritedFields.Length + 1];
             message.inheritedFields.CopyTo(temp, 0);
-            temp[message.inheritedFields.Length] = newField;
+            temp[message.inheritedFields.Length] = inheritField;
             message.inheritedFields = temp;
 
             
@@ -926,7 +925,7 @@ public class SuperSchema {
     /// Yields one stack per leaf field, descending through non-repeated embedded fields. The same
     /// list instance is yielded and mutated each time, so callers must copy it to keep it.
     /// </summary>
-    public System.Collections.Generic.IEnumerable<List<FieldElement>> WalkEmbedded (MessageElement message, List<FieldElement> elementStack = null)
+    public IEnumerable<List<FieldElement>> WalkEmbedded (MessageElement message, List<FieldElement> elementStack = null)
     {
         if (elementStack == null)
             elementStack = new List<FieldElement>();
@@ -992,13 +991,9 @@ public class SuperSchema {
 		if (type == typeof(string)) {
 			return "";
 		}
-		object obj = null;
 		//if not instance it dynamically
-
-		if (obj == null) {
-			obj = Activator.CreateInstance(type);
-			PopulateDefault(obj, message);
-		}
+		object obj = Activator.CreateInstance(type);
+		PopulateDefault(obj, message);
 		return obj;
 	}
 
@@ -1194,17 +1189,14 @@ public class SuperSchema {
                 var items = (IList)field.field.GetValue(obj);
                 for (var i = 0; i < items.Count; i++) {
                     
-                    // IterateObject is a class, so childstate is the same object already on the
-                    // stack; setting its value and index makes the stack top describe the current
-                    // item without pushing a new entry.
-                    var childstate = state;
-
-                    childstate.value = items[i];
-                    childstate.index = i;
+                    // state is the object already on the stack; setting its value and index makes
+                    // the stack top describe the current item without pushing a new entry.
+                    state.value = items[i];
+                    state.index = i;
 
                     if (field.type == FieldType.Embedded) {
 
-                        foreach (var nested in IterateObjectRecursive(field.tableMessage, childstate.value, stack)) {
+                        foreach (var nested in IterateObjectRecursive(field.tableMessage, state.value, stack)) {
                             yield return nested; // Append context and yield
                         }
                     } else {
@@ -1237,7 +1229,7 @@ public class SuperSchema {
     /// Walks the object graph from the root message; whenever transform returns true, the possibly
     /// replaced value of the last stack entry is written back into its owner.
     /// </summary>
-    public void TransformAll(object root, Func<List<SuperSchema.IterateObject>, bool> transform)
+    public void TransformAll(object root, Func<List<IterateObject>, bool> transform)
     {
         // Every yielded stack starts with the root entry, so TransformAll below can always read
         // list[list.Count - 2] as the object holding the last field.
@@ -1247,7 +1239,7 @@ public class SuperSchema {
             {
                 // The last entry is the field being transformed; the entry before it holds the
                 // object that owns that field.
-                SuperSchema.IterateObject o = list[list.Count - 1];
+                IterateObject o = list[list.Count - 1];
                 object obj = list[list.Count - 2].value;
                 // For repeated fields the item is written back by index into the live list, not by
                 // replacing the list itself.
